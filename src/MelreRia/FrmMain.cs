@@ -400,11 +400,11 @@ public class FrmMain : LForm
 
     private static string MessageMaj(Exception ex) => ex switch
     {
-        HttpRequestException { StatusCode: HttpStatusCode.NotFound } =>
+        HttpRequestException e when CodeHttp(e) == 404 =>
             "Le fichier version.json est introuvable sur zentatix.example/melreria/ " +
             "(aucune version n'y a encore été publiée).",
-        HttpRequestException { StatusCode: not null } e =>
-            $"Le serveur a répondu avec le code {(int)e.StatusCode!}.",
+        HttpRequestException e when CodeHttp(e) != null =>
+            $"Le serveur a répondu avec le code {CodeHttp(e)}.",
         HttpRequestException =>
             "Serveur injoignable : vérifiez la connexion Internet.",
         TaskCanceledException =>
@@ -413,6 +413,10 @@ public class FrmMain : LForm
             "Le fichier version.json est invalide : " + ex.Message,
         _ => ex.Message
     };
+
+    // net48 : le code HTTP n'est connu que par le message (« … 404 (Not Found) »).
+    private static int? CodeHttp(HttpRequestException e) =>
+        System.Text.RegularExpressions.Regex.Match(e.Message, @"\b([1-5]\d\d)\b") is { Success: true } m ? int.Parse(m.Value) : null;
 
     private void OuvrirMaj(UpdateInfo i)
     {

@@ -10,9 +10,8 @@ public static class Security
     public static string Hash(string pwd)
     {
         var sel = RandomNumberGenerator.GetBytes(16);
-        var cle = Rfc2898DeriveBytes.Pbkdf2(
-            password: pwd, salt: sel, iterations: 100_000,
-            hashAlgorithm: HashAlgorithmName.SHA256, outputLength: 32);
+        using var kdf = new Rfc2898DeriveBytes(pwd, sel, 100_000, HashAlgorithmName.SHA256);
+        var cle = kdf.GetBytes(32);
         return Convert.ToBase64String(sel) + ":" + Convert.ToBase64String(cle);
     }
 
@@ -23,9 +22,8 @@ public static class Security
             var parts = stored.Split(':');
             var sel = Convert.FromBase64String(parts[0]);
             var cle = Convert.FromBase64String(parts[1]);
-            var nouvelle = Rfc2898DeriveBytes.Pbkdf2(
-                password: pwd, salt: sel, iterations: 100_000,
-                hashAlgorithm: HashAlgorithmName.SHA256, outputLength: cle.Length);
+            using var kdf = new Rfc2898DeriveBytes(pwd, sel, 100_000, HashAlgorithmName.SHA256);
+            var nouvelle = kdf.GetBytes(cle.Length);
             return CryptographicOperations.FixedTimeEquals(nouvelle, cle);
         }
         catch { return false; }

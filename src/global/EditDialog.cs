@@ -99,8 +99,8 @@ public class EditDialog : LForm
         {
             case FT.Actions:
                 var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, FlowDirection = FlowDirection.LeftToRight };
-                foreach (var (text, act) in f.ChipList) { var b = Ui.Btn(text, () => act(this), System.Drawing.Color.FromArgb(71, 85, 105), 60);
-                                                          b.Height = 28; b.Margin = new Padding(0, 4, 6, 0); flow.Controls.Add(b); }
+                foreach (var (text, act) in f.ChipList) { var btn = Ui.Btn(text, () => act(this), System.Drawing.Color.FromArgb(71, 85, 105), 60);
+                                                          btn.Height = 28; btn.Margin = new Padding(0, 4, 6, 0); flow.Controls.Add(btn); }
                 return flow;
             case FT.Picture:
                 return new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White,

@@ -10,7 +10,7 @@ public static class ContratService
         if (ct.DateRetourPrevue <= ct.DateDepart)
             throw new InvalidOperationException("La date de retour doit être postérieure au départ.");
         using var c = Db.Open();
-        var client = c.QueryFirstOrDefault<Client>("SELECT * FROM Client WHERE Id=@Id", new { ct.ClientId });
+        var client = c.QueryFirstOrDefault<Client>("SELECT * FROM Client WHERE Id=@Id", new { Id = ct.ClientId });
         if (client == null) throw new InvalidOperationException("Client introuvable.");
         if (client.ListeNoire) throw new InvalidOperationException("Ce client est en liste noire.");
         if (client.PermisExpireLe.HasValue && client.PermisExpireLe.Value < ct.DateRetourPrevue)
@@ -37,9 +37,9 @@ public static class ContratService
                   ct.Caution, ct.FraisSupplementaires }, tx);
         var id = c.ExecuteScalar<int>("SELECT last_insert_rowid()", null, tx);
         if (acompte > 0)
-            PaiementService.Inserer(c, tx, id, acompte, mode, "Acompte");
+            PaiementService.Inserer(c, tx, id, acompte, mode, "Acompte", null);
         if (cautionEncaissee && ct.Caution > 0)
-            PaiementService.Inserer(c, tx, id, ct.Caution, mode, "Caution");
+            PaiementService.Inserer(c, tx, id, ct.Caution, mode, "Caution", null);
         c.Execute("UPDATE Vehicule SET Statut='Loue' WHERE Id=@VehiculeId", new { ct.VehiculeId }, tx);
         if (ct.ReservationId is int rid)
             c.Execute("UPDATE Reservation SET Statut='Convertie' WHERE Id=@rid", new { rid }, tx);

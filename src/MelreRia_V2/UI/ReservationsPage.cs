@@ -55,7 +55,7 @@ public class ReservationsPage : PageBase
                 v = d.Values();
             }
             var vid = v.K("veh"); var sel = vid.HasValue ? dispo.FirstOrDefault(x => x.Id == vid.Value) : null;
-            d.SetInfo("info", sel == null ? "Aucun véhicule disponible sur cette période." : Ui.Resume(TarifService.Calculer(debut, fin, sel.TarifJour), sel.TarifJour));
+            d.SetInfo("info", sel == null ? "Aucun véhicule disponible sur cette période." : Ui.Resume(TarifService.Calculer(debut, fin, sel.TarifJour, 0, 0), sel.TarifJour));
         };
         dlg.Save = d =>
         {

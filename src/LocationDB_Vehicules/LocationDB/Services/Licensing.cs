@@ -10,6 +10,6 @@ namespace MelreRia
     /// </summary>
     public static class Session
     {
-        public static Models.Utilisateur User;
+        public static Utilisateur User;
     }
 }
