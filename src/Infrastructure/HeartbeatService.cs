@@ -7,7 +7,7 @@ namespace MelreRia;
 /// <summary>Ping périodique vers le serveur de suivi pour recenser les postes actifs.</summary>
 public static class HeartbeatService
 {
-    public static string ApiBase { get; set; } = "https://tracking.example/app/";
+    public static string ApiBase { get; set; } = Settings.Get("api_base", "https://tracking.example/app/");
 
     // Secret partagé avec l'API (ping.php)
     internal const string ApiToken = "<API_TOKEN>";

@@ -21,7 +21,7 @@ namespace MelreRia
             Font = Ui.F;
             BackColor = Color.White;
 
-            if (LicenseService.State == LicState.ValidLegacy)
+            if (LicenseService.State == LicState.Activated)
             {
                 // Écran d'information simple.
                 ClientSize = new Size(520, 230);

@@ -457,7 +457,7 @@ public class FrmMain : LForm
     private bool LicenceOk()
     {
         if (LicenseService.Recheck()) { RefreshLicense(); return true; }
-        using (var f = new FrmLicense(expired: true)) f.ShowDialog(this);
+        using (var f = new FrmLicense(obligatoire: true)) f.ShowDialog(this);
         RefreshLicense();
         if (LicenseService.IsValid) return true;
         DialogResult = DialogResult.Cancel;

@@ -38,7 +38,7 @@ static class Program
         HeartbeatService.EnvoyerAsync();
         if (!LicenseService.IsValid)
         {
-            using var lic = new FrmLicense(forced: true); // licence périmée : saisie obligatoire
+            using var lic = new FrmLicense(obligatoire: true); // licence périmée : saisie obligatoire
             lic.ShowDialog();
             if (!LicenseService.IsValid) return;
         }

@@ -20,6 +20,7 @@ static class TestEnv
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
         Db.Init();
         Settings.Load();
+        HeartbeatService.ApiBase = "http://127.0.0.1:9/app/";   // nothing of the maker's is ever called from a test
     }
 
     /// <summary>Empties the business tables so that each test starts from a fresh agency.</summary>
@@ -43,6 +44,13 @@ static class TestEnv
         Db.Scalar<int>(@"INSERT INTO Vehicule (Immatriculation, Marque, Modele, Kilometrage, TarifJour, Caution, Statut)
                          VALUES (@plaque, 'Renault', 'Clio', 10000, @tarif, @caution, @statut); SELECT last_insert_rowid();",
             new { plaque, tarif, caution, statut });
+
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start(); int p = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return p;
+    }
 
     /// <summary>A running contract created by the program's own service.</summary>
     public static int Contrat(int client, int vehicule, DateTime depart, DateTime retour, decimal acompte = 0, string mode = "Especes", bool caution = false, int? reservation = null)

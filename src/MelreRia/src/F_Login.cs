@@ -63,7 +63,7 @@ public class FrmLogin : LForm
         {
             Text = LicenseService.StatusText, AutoSize = false, Width = 380, Height = 24, Top = 356,
             TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
-            ForeColor = LicenseService.State == LicenseState.Activated ? Ui.Success : Color.DarkOrange
+            ForeColor = LicenseService.State == LicState.Activated ? Ui.Success : Color.DarkOrange
         };
         // Bascule rapide de langue (sans avoir à se connecter)
         var langLink = new Label
