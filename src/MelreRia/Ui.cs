@@ -95,6 +95,8 @@ public static class Ui
         g.DefaultCellStyle.SelectionBackColor = PrimarySoft;
         g.DefaultCellStyle.SelectionForeColor = Slate;
         g.AlternatingRowsDefaultCellStyle.BackColor = Color.White;
+        // Mono recrée les colonnes à la création de la grille : l'Id reste masqué
+        g.DataBindingComplete += (_, _) => { if (g.Columns.Contains("Id")) g.Columns["Id"]!.Visible = false; };
         // colonne Statut colorée ; statuts BD sans accents → libellés accentués
         g.CellFormatting += (s, e) =>
         {

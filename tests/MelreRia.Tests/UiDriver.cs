@@ -91,6 +91,20 @@ static class UiDriver
     public static void Select(DataGridView g, int id) =>
         g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToInt32(r.Cells["Id"].Value) == id).Cells.Cast<DataGridViewCell>().First(c => c.Visible);
 
+    /// <summary>Checks a print preview (its document, whose title starts so, is laid out in full), then closes it.</summary>
+    public static Action<Form> Printed(string title) => f =>
+    {
+        var doc = Assert.IsType<PrintPreviewDialog>(f).Document;
+        Assert.StartsWith(title, doc.DocumentName);
+        var pc = new System.Drawing.Printing.PreviewPrintController();
+        doc.PrintController = pc; doc.Print();
+        Assert.NotEmpty(pc.GetPreviewPageInfo());
+        f.BeginInvoke(new Action(f.Close));
+    };
+
+    /// <summary>Presses a button of a window once the current event is over.</summary>
+    public static Action<Form> Press(string button) => f => f.BeginInvoke(new Action(() => Find<Button>(f, button).PerformClick()));
+
     public static List<string> Column(DataGridView g, string col) =>
         g.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[col].Value) ?? "").ToList();
 }

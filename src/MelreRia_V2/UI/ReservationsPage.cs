@@ -34,7 +34,7 @@ public class ReservationsPage : PageBase
         var t0 = DateTime.Today.AddDays(1).AddHours(9);
         var fields = new List<Field>
         {
-            new("client", "Client", FT.Combo, null, true).With(clients.Select(c => new Item { Key = c.Id, Text = c.LibelleChoix })),
+            new Field("client", "Client", FT.Combo, null, true).With(clients.Select(c => new Item { Key = c.Id, Text = c.LibelleChoix })),
             new("debut", "Début", FT.DateTime, t0),
             new("fin", "Fin", FT.DateTime, t0.AddDays(1)),
             new("veh", "Véhicule", FT.Combo, null, true),

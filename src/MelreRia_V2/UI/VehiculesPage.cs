@@ -126,14 +126,14 @@ public class VehiculesPage : PageBase
         var fields = new List<Field>
         {
             new("imm", "Immatriculation", FT.Text, v.Immatriculation, true),
-            new("marque", "Marque", FT.Text, v.Marque, true).Suggest(Marques.Liste), new("modele", "Modèle", FT.Text, v.Modele, true),
+            new Field("marque", "Marque", FT.Text, v.Marque, true).Suggest(Marques.Liste), new("modele", "Modèle", FT.Text, v.Modele, true),
             new("annee", "Année", FT.Int, v.Annee ?? DateTime.Today.Year), new("couleur", "Couleur", FT.Text, v.Couleur),
-            new("carb", "Carburant", FT.Combo, v.Carburant ?? "Essence").Opts("Essence", "Diesel", "GPL"),
-            new("boite", "Boîte", FT.Combo, v.Boite ?? "Manuelle").Opts("Manuelle", "Automatique"),
+            new Field("carb", "Carburant", FT.Combo, v.Carburant ?? "Essence").Opts("Essence", "Diesel", "GPL"),
+            new Field("boite", "Boîte", FT.Combo, v.Boite ?? "Manuelle").Opts("Manuelle", "Automatique"),
             new("km", "Kilométrage", FT.Int, v.Kilometrage),
             new("tarif", "Tarif / jour (DA HT)", FT.Dec, v.TarifJour, true),
             new("caution", "Caution (DA)", FT.Dec, v.Caution),
-            new("statut", "Statut", FT.Combo, v.Statut ?? "Disponible").Opts("Disponible", "Loue", "Maintenance", "Hors service"),
+            new Field("statut", "Statut", FT.Combo, v.Statut ?? "Disponible").Opts("Disponible", "Loue", "Maintenance", "Hors service"),
             new("ass", "Assurance expire le", FT.NDate, v.AssuranceExpireLe),
             new("ct", "Contrôle technique expire le", FT.NDate, v.ControleTechniqueExpireLe),
             new("vig", "Vignette expire le", FT.NDate, v.VignetteExpireLe)

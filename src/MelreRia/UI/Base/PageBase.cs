@@ -33,6 +33,8 @@ public abstract class PageBase : UserControl
             Grid.DataBindingComplete += (_, _) => Compter();
         }
         Grid.BindingContext = BindingContext;   // colonnes créées dès la liaison (Ui.Bind / Ui.Fmt)
+        // Mono recrée les colonnes (Id visible, formats perdus) à la création de la grille : on recharge alors la liste.
+        Grid.HandleCreated += (_, _) => Grid.BeginInvoke(new Action(LoadData));
         Grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) OnRowDoubleClick(); };
         Controls.Add(Grid); Controls.Add(Bar); Controls.Add(head);
     }
