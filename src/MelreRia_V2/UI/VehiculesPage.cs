@@ -97,7 +97,7 @@ public class VehiculesPage : PageBase
             Filter = "Images (*.jpg;*.jpeg;*.png;*.bmp)|*.jpg;*.jpeg;*.png;*.bmp"
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
-        try { VehiculeImages.Importer(dlg.FileName, VehiculeImages.CheminPhoto(id), 900); LoadData(); }
+        try { VehiculeImages.Importer(dlg.FileName, VehiculeImages.CheminPhoto(id), 900, false); LoadData(); }
         catch (Exception ex) when (ex is ArgumentException or IOException or OutOfMemoryException or UnauthorizedAccessException)
         { Ui.Warn("Image illisible ou inaccessible : " + ex.Message); }
     }
@@ -112,7 +112,7 @@ public class VehiculesPage : PageBase
             Filter = "Images (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp"
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
-        try { VehiculeImages.Importer(dlg.FileName, VehiculeImages.CheminLogo(marque), 200, icone: true); LoadData(); }
+        try { VehiculeImages.Importer(dlg.FileName, VehiculeImages.CheminLogo(marque), 200, png: true); LoadData(); }
         catch (Exception ex) when (ex is ArgumentException or IOException or OutOfMemoryException or UnauthorizedAccessException)
         { Ui.Warn("Image illisible ou inaccessible : " + ex.Message); }
     }
