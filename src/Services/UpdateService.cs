@@ -36,7 +36,7 @@ public static class UpdateService
     public static async Task<UpdateInfo?> VerifierAsync()
     {
         // anti-cache : URL unique à chaque vérification
-        using var doc = JsonDocument.Parse(await Http.GetStringAsync("https://zentatix.dz/melreria/version.json?t=" + DateTime.UtcNow.Ticks));
+        using var doc = JsonDocument.Parse(await Http.GetStringAsync(Settings.Get("update_url", "https://zentatix.dz/melreria/version.json") + "?t=" + DateTime.UtcNow.Ticks));
         var r = doc.RootElement;
         var info = new UpdateInfo
         {

@@ -30,8 +30,9 @@ namespace Guna.UI2.WinForms
         {
             _placeholder.Visible = TextLength == 0 && PlaceholderText.Length > 0;
             _placeholder.Font = Font;
-            _placeholder.TextAlign = Multiline ? ContentAlignment.TopLeft : ContentAlignment.MiddleLeft;
-            if (RightToLeft == RightToLeft.Yes) _placeholder.TextAlign = Multiline ? ContentAlignment.TopRight : ContentAlignment.MiddleRight;
+            bool right = TextAlign == HorizontalAlignment.Right || RightToLeft == RightToLeft.Yes;
+            _placeholder.TextAlign = Multiline ? (right ? ContentAlignment.TopRight : ContentAlignment.TopLeft)
+                                               : (right ? ContentAlignment.MiddleRight : ContentAlignment.MiddleLeft);
             _placeholder.Bounds = new Rectangle(1, 0, Math.Max(0, ClientSize.Width - 2), ClientSize.Height);
         }
 
@@ -39,6 +40,7 @@ namespace Guna.UI2.WinForms
         protected override void OnResize(EventArgs e) { Place(); base.OnResize(e); }
         protected override void OnFontChanged(EventArgs e) { Place(); base.OnFontChanged(e); }
         protected override void OnRightToLeftChanged(EventArgs e) { Place(); base.OnRightToLeftChanged(e); }
+        protected override void OnTextAlignChanged(EventArgs e) { Place(); base.OnTextAlignChanged(e); }
     }
 
     public class Guna2ComboBox : ComboBox { }

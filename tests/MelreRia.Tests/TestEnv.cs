@@ -33,6 +33,7 @@ static class TestEnv
             c.Execute($"DELETE FROM {t}");
         c.Execute("DELETE FROM Utilisateur WHERE Login <> 'admin'");
         Settings.Load();
+        Settings.Set("update_url", "http://127.0.0.1:9/version.json");   // nothing of the maker's is ever called from a test
     }
 
     public static int Client(string nom = "Benali", DateTime? permisExpire = null, bool listeNoire = false) =>

@@ -52,6 +52,8 @@ static class UiDriver
         };
         t.Start();
         act();
+        while (queue.Count > 0 && err == null && DateTime.Now < limit.AddSeconds(1)) { Application.DoEvents(); Thread.Sleep(20); }   // asynchronous windows
+        Application.DoEvents();
         t.Stop();
         if (err != null) throw err;
         Assert.True(queue.Count == 0, queue.Count + " fenêtre(s) attendue(s) ne se sont pas ouvertes");
