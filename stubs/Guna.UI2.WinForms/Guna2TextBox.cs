@@ -13,7 +13,7 @@ namespace Guna.UI2.WinForms
         {
             AutoSize = false;
             _placeholder.ForeColor = Color.Gray;
-            _placeholder.Click += (_, _) => Focus();
+            _placeholder.MouseDown += (_, _) => Focus();
             Controls.Add(_placeholder);
         }
 

@@ -7,7 +7,7 @@ namespace MelreRia;
 public abstract class PageBase : UserControl
 {
     protected readonly DataGridView Grid = Ui.Grid();
-    protected readonly FlowLayoutPanel Bar = new() { Dock = DockStyle.Top, Height = 52, Padding = new Padding(0, 8, 0, 0), WrapContents = false };
+    protected readonly FlowLayoutPanel Bar = new() { Dock = DockStyle.Top, Height = 52, Padding = new Padding(0, 8, 0, 0) };
     readonly string _title;
     readonly Guna2TextBox? _search;
     readonly Label _count = new() { AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(12, 12, 4, 0) };

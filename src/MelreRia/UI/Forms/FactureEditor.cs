@@ -48,8 +48,8 @@ public class FactureEditor : LForm
         add("Notes / mentions", _notes, 0, 5, 3);
         for (int i = 0; i < 6; i++) t.RowStyles.Add(new RowStyle(SizeType.Absolute, i == 5 ? 56 : 36));
 
-        _lignes.ReadOnly = false; _lignes.AllowUserToAddRows = true; _lignes.AllowUserToDeleteRows = true;
-        _lignes.SelectionMode = DataGridViewSelectionMode.CellSelect; _lignes.EditMode = DataGridViewEditMode.EditOnEnter;
+        _lignes.ReadOnly = false; _lignes.AllowUserToDeleteRows = true;
+        _lignes.SelectionMode = DataGridViewSelectionMode.CellSelect;
         _lignes.Columns.Add("des", "Désignation"); _lignes.Columns["des"]!.FillWeight = 260;
         foreach (var (k, h) in new[] { ("q", "Quantité"), ("pu", "Prix unitaire HT (DA)"), ("tot", "Total HT (DA)") })
         {
@@ -75,6 +75,7 @@ public class FactureEditor : LForm
         Shown += (_, _) =>   // une fois la grille créée (Mono vide une grille remplie avant)
         {
             foreach (var l in lignes) _lignes.Rows.Add(l.Designation, l.Quantite.ToString("0.##"), l.PrixUnitaireHT.ToString("0.##"), l.TotalHT.ToString("N2"));
+            _lignes.AllowUserToAddRows = true;   // ligne vide en bas pour ajouter un article
             Totaux();
         };
     }
