@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace MelreRia.Tests;
@@ -196,5 +197,28 @@ public class WindowsTests
         Assert.Equal(DialogResult.OK, f.DialogResult);
         Assert.Equal(6, ConditionsService.Charger().Count);
         Assert.Contains("Le véhicule est non-fumeur.", ConditionsService.Charger());
+    }
+}
+
+public class DocumentsTests
+{
+    public DocumentsTests() => TestEnv.Reset();
+
+    [Fact]
+    public void ScannedLicenceFromAFileIsListedInTheClientDocuments()
+    {
+        int cl = TestEnv.Client();
+        var png = Path.Combine(TestEnv.Dir, "permis.png");
+        using (var scan = new Bitmap(60, 40)) scan.Save(png);
+        ClientDocService.Ajouter(cl, "Permis - recto", png);
+        Assert.True(ClientDocService.APermisScan(cl));
+        using var f = new FrmClientDocs(cl);
+        UiDriver.Run(() => f.ShowDialog(), w =>
+        {
+            Assert.Equal(new[] { "permis.png" }, UiDriver.Column(UiDriver.All(w).OfType<DataGridView>().Single(), "Fichier"));
+            w.BeginInvoke(new Action(w.Close));
+        });
+        Assert.Throws<InvalidOperationException>(() => ClientDocService.AjouterOctets(cl, "Passeport", "gros.pdf", new byte[8 * 1024 * 1024 + 1]));
+        Assert.Throws<InvalidOperationException>(() => ClientDocService.Ajouter(cl, "Autre", Path.Combine(TestEnv.Dir, "note.txt")));
     }
 }
