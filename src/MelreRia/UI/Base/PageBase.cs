@@ -63,8 +63,9 @@ public abstract class PageBase : UserControl
     /// <summary>Id de la ligne sélectionnée ; sinon avertit l'utilisateur.</summary>
     protected bool Need(out int id)
     {
-        id = Ui.SelId(Grid) ?? 0;
-        if (Ui.SelId(Grid) != null) return true;
+        var sel = Ui.SelId(Grid);
+        id = sel ?? 0;
+        if (sel != null) return true;
         Ui.Warn("Sélectionnez d'abord une ligne dans la liste.");
         return false;
     }
