@@ -64,6 +64,22 @@ public class DemarrageTests
     }
 
     [Fact]
+    public void UserChangesOwnPasswordThenLogsOut()
+    {
+        Session.User = Role("Agent");
+        using var f = new FrmMain();
+        f.Show();
+        Form? dlg = null;
+        UiDriver.Click(f, "Mon mot de passe",
+            d => { dlg = d; UiDriver.Fill(("old", "faux"), ("new", "nouveau1"), ("conf", "nouveau1"))(d); },
+            m => { UiDriver.Answer("OK", "Mot de passe actuel incorrect.")(m); dlg!.BeginInvoke(new Action(() => UiDriver.Fill(("old", "pass"))(dlg))); },
+            UiDriver.Answer("OK", "Mot de passe modifié."));
+        Assert.True(Security.Verify("nouveau1", Db.Scalar<string>("SELECT MotDePasseHash FROM Utilisateur WHERE Login='Agent'")!));
+        UiDriver.Find<Button>(f, "Déconnexion").PerformClick();
+        Assert.Equal(DialogResult.Retry, f.DialogResult);
+    }
+
+    [Fact]
     public void ExpiredTrialClosesTheMainWindowOnTheNextPage()
     {
         Session.User = Role("Agent");
