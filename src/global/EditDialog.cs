@@ -60,7 +60,7 @@ public class EditDialog : LForm
         }
         var ok = Ui.Btn(okText, Ok, Ui.Primary, 150);
         var cancel = Ui.Btn("Annuler", () => { DialogResult = DialogResult.Cancel; Close(); }, Color.Gray, 110);
-        ok.Location = new Point(16, 17); cancel.Location = new Point(176, 17);
+        ok.Location = new Point(16, 17); cancel.Location = new Point(ok.Right + 10, 17);
         if (Lang.RTL) bottom.Resize += (_, _) => { ok.Left = bottom.Width - ok.Width - 16; cancel.Left = ok.Left - cancel.Width - 10; };
         bottom.Controls.Add(ok); bottom.Controls.Add(cancel);
         Controls.Add(t); Controls.Add(bottom);
