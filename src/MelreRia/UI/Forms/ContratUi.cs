@@ -11,6 +11,7 @@ public static class ContratUi
         ("1 jour", d => d.AddDays(1)), ("2 jours", d => d.AddDays(2)), ("3 jours", d => d.AddDays(3)),
         ("1 semaine", d => d.AddDays(7)), ("2 semaines", d => d.AddDays(14)), ("1 mois", d => d.AddMonths(1)),
     };
+    static readonly Item[] DureeChoix = new[] { "" }.Concat(Durees.Select(x => x.Texte)).Select(s => new Item { Key = s, Text = s }).ToArray();
 
     static Contrat? Charger(int id) => Db.One<Contrat>("SELECT * FROM Contrat WHERE Id=@id", new { id });
     static IEnumerable<Item> Choix(IEnumerable<Client> cs) => cs.Select(c => new Item { Key = c.Id, Text = c.LibelleChoix });
@@ -23,7 +24,7 @@ public static class ContratUi
         new Field("cond2", "Conducteur 2", FT.Combo, c.ConducteurSecondaireId ?? 0)
             .With(new[] { new Item { Key = 0, Text = "(aucun)" } }.Concat(Choix(clients))),
         new("debut", "Départ", FT.DateTime, c.DateDepart) { IsHalf = true },
-        new Field("duree", "Durée rapide", FT.Combo, "") { IsHalf = true }.Opts(new[] { "" }.Concat(Durees.Select(x => x.Texte)).ToArray()),
+        new Field("duree", "Durée rapide", FT.Combo, "") { IsHalf = true }.With(DureeChoix),
         new("fin", "Retour prévu", FT.DateTime, c.DateRetourPrevue) { IsHalf = true },
         new("km", "Km au départ", FT.Int, c.KmDepart) { IsHalf = true },
         new("veh", "Véhicule", FT.Combo, c.VehiculeId, true),
@@ -47,7 +48,7 @@ public static class ContratUi
             var v = d.Values();
             var debut = v.T("debut"); var fin = v.T("fin");
             if (Durees.FirstOrDefault(x => x.Texte == v.S("duree")).Plus is { } plus)
-            { fin = plus(debut); d.SetItems("duree", Field0(), ""); d.SetDate("fin", fin); }
+            { fin = plus(debut); d.SetItems("duree", DureeChoix, ""); d.SetDate("fin", fin); }
             if (debut != lastD || fin != lastF)
             {
                 bool premier = lastD == default;
@@ -70,8 +71,6 @@ public static class ContratUi
                 : Ui.Resume(TarifService.Calculer(debut, fin, v.M("tarif"), v.M("remise"), v.M("frais")), v.M("tarif")));
         };
     }
-
-    static IEnumerable<Item> Field0() => new[] { "" }.Concat(Durees.Select(x => x.Texte)).Select(s => new Item { Key = s, Text = s });
 
     static void Remplir(Contrat c, Dictionary<string, object?> d)
     {
