@@ -127,7 +127,9 @@ namespace MelreRia
             if (k.Length == 0) { message = "Saisissez une clé d'activation ou un code de prolongation."; return false; }
             if (Egal(k, CleAttendue()))
             {
-                _d.CleActivation = k; Rebatir();
+                // Une clé délivrée par ZENTATIX remet en ordre des données altérées : l'horloge repart de maintenant.
+                if (State == LicState.Tampered) _d.Dernier = Horloge().Ticks;
+                _d.CleActivation = k; Enregistrer();
                 message = "Licence activée. Merci d'utiliser MelreRia !";
                 return Recheck();
             }
@@ -136,20 +138,14 @@ namespace MelreRia
                 && Egal(k.Substring(9), Mac("EXT|" + MachineId + "|" + k.Substring(3, 6))[..8]))
             {
                 if (_d.Codes.Contains(k)) { message = "Ce code de prolongation a déjà été utilisé."; return false; }
-                if (State == LicState.Tampered) Rebatir();
+                // Données altérées : un code ne doit pas re-signer ce qui a été modifié (jours ajoutés à la main...)
+                if (State == LicState.Tampered) { message = Detail; return false; }
                 _d.Codes.Add(k); _d.JoursBonus += jours; Enregistrer();
                 message = $"Essai prolongé de {jours} jour(s).";
                 return Recheck();
             }
             message = "Clé invalide pour cet ordinateur.\nVérifiez la saisie ou contactez ZENTATIX.";
             return false;
-        }
-
-        // Une clé valide (délivrée par ZENTATIX) remet en ordre des données altérées : l'horloge repart de maintenant.
-        private static void Rebatir()
-        {
-            if (State == LicState.Tampered) _d.Dernier = Horloge().Ticks;
-            Enregistrer();
         }
 
         private static string CleAttendue() => Mac("ACT|" + MachineId)[..20];
