@@ -150,6 +150,16 @@ public class FleetAndFinancePagesTests
     }
 
     [Fact]
+    public void ReportTotalsLineShowsInsideTheButtonBar()
+    {
+        using var page = new RapportsPage();
+        using var host = UiDriver.Host(page);
+        var sum = UiDriver.All(page).OfType<Label>().Single(l => l.Text.StartsWith("Revenus HT :"));
+        Assert.True(sum.Visible && sum.Bottom <= sum.Parent!.ClientSize.Height, $"{sum.Bounds} hors de la barre de {sum.Parent!.Height} px");
+        Assert.True(sum.Parent.Bottom <= UiDriver.All(page).OfType<DataGridView>().First().Top);
+    }
+
+    [Fact]
     public void AgencySettingsAndMessageTemplatesAreSaved()
     {
         using var page = new ParametresPage();

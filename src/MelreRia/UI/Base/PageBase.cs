@@ -7,7 +7,8 @@ namespace MelreRia;
 public abstract class PageBase : UserControl
 {
     protected readonly DataGridView Grid = Ui.Grid();
-    protected readonly FlowLayoutPanel Bar = new() { Dock = DockStyle.Top, Height = 52, Padding = new Padding(0, 8, 0, 0) };
+    protected readonly FlowLayoutPanel Bar = new() { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                                                       Padding = new Padding(0, 8, 0, 0) };   // grandit avec ses lignes
     readonly string _title;
     readonly Guna2TextBox? _search;
     readonly Label _count = new() { AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(12, 12, 4, 0) };
