@@ -70,4 +70,23 @@ public class TableauTests
         Assert.Equal(("Peugeot", 4500m, "Disponible"), (v.Marque, v.TarifJour, v.Statut));
         Assert.Equal(v.Id, UiDriver.All(page).OfType<VehiculeCard>().Single().VehiculeId);
     }
+
+    [Fact]
+    public void VehiclesExportHoldsTheListedPlatesOnly()
+    {
+        TestEnv.Vehicule("CLIO"); TestEnv.Vehicule("208"); TestEnv.Vehicule("HS", statut: "Hors service");
+        using var page = new VehiculesPage();
+        using var host = UiDriver.Host(page);
+        UiDriver.All(page).OfType<ComboBox>().Single().SelectedItem = "Disponible";
+        var csv = Path.Combine(TestEnv.Dir, "vehicules.csv");
+        UiDriver.Click(page, "Exporter CSV", f =>   // boîte « Enregistrer sous » de Mono : nom du fichier, puis « Save »
+        {
+            UiDriver.Find<ComboBox>(f, "vehicules.csv").Text = csv;
+            UiDriver.Press("Save")(f);
+        }, UiDriver.Answer("OK", "Export terminé"));
+        var text = File.ReadAllText(csv);
+        Assert.Contains("\"CLIO\"", text);
+        Assert.Contains("\"208\"", text);
+        Assert.DoesNotContain("\"HS\"", text);
+    }
 }

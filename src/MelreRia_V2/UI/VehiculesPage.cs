@@ -63,6 +63,7 @@ public class VehiculesPage : PageBase
                 WHERE (v.Immatriculation LIKE @q OR v.Marque LIKE @q OR v.Modele LIKE @q) AND (@s = 'Tous' OR v.Statut = @s)
                 ORDER BY v.Marque, v.Modele", new { q = Like, s = statut });
 
+        Grid.DataSource = vehicules;   // « Exporter CSV » : la liste affichée
         _flow.SuspendLayout();
         foreach (var c in _flow.Controls.Cast<Control>().ToList()) c.Dispose();
         _flow.Controls.Clear();
