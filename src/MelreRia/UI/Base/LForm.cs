@@ -1,7 +1,8 @@
 namespace MelreRia;
 
 /// <summary>Base de toutes les fenêtres : traduction arabe des libellés et sens de lecture RTL.
-/// Les fenêtres placent elles-mêmes leurs contrôles en RTL : seul le sens du texte est appliqué ici.</summary>
+/// En arabe, la fenêtre est miroitée (RightToLeftLayout) : ses contrôles directs passent de l'autre côté ;
+/// les panneaux intérieurs, qui n'héritent pas du miroir, placent eux-mêmes leur contenu en RTL.</summary>
 public class LForm : Form
 {
     /// <summary>False pour une fenêtre qui garde le sens gauche → droite (ex. connexion).</summary>
@@ -9,7 +10,7 @@ public class LForm : Form
 
     protected override void OnLoad(EventArgs e)
     {
-        if (Lang.RTL && Mirror) RightToLeft = RightToLeft.Yes;
+        if (Lang.RTL && Mirror) { RightToLeft = RightToLeft.Yes; RightToLeftLayout = true; }
         Lang.Attach(this);
         base.OnLoad(e);
     }
