@@ -397,8 +397,8 @@ namespace MelreRia
         Valide => صالحة
         Expiré => منتهية
         Expire bientôt => تنتهي قريباً
-        Prénom => اللقب
-        Nom => الاسم
+        Prénom => الاسم
+        Nom => اللقب
         Téléphone => الهاتف
         N° permis => رقم الرخصة
         N° de permis => رقم رخصة السياقة

@@ -155,6 +155,13 @@ public class DemarrageTests
             using var aide = new FrmAide();
             aide.Show();
             Assert.Contains(UiDriver.All(aide).OfType<RichTextBox>(), r => r.Text.Contains("تجربة مجانية") || r.Text.Contains("سجّلوا الدخول"));
+            using var page = new ClientsPage();
+            using var host = UiDriver.Host(page);
+            UiDriver.Click(page, Lang.T("Ajouter"), d =>   // family name (Nom) first, then given name (Prénom)
+            {
+                Assert.Equal(new[] { "اللقب", "الاسم" }, UiDriver.All(d).OfType<Label>().Select(l => l.Text).Where(t => t == "اللقب" || t == "الاسم"));
+                d.BeginInvoke(new Action(d.Close));
+            });
         }
         finally { Lang.Set("fr"); Lang.Init(); }
     }
