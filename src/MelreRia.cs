@@ -121,7 +121,7 @@ namespace MelreRia
         Mot de passe trop court (4 caractères minimum). => كلمة المرور قصيرة جداً (4 أحرف على الأقل).
         La confirmation ne correspond pas. => التأكيد غير مطابق.
         Mot de passe modifié. => تم تغيير كلمة المرور.
-        Vous utilisez le mot de passe par défaut.\nChangez-le via « Mon mot de passe ». => أنت تستعمل كلمة المرور الافتراضية.\nغيّرها عبر « كلمة مروري ».
+        Vous utilisez le mot de passe par défaut.\nChangez-le pour continuer. => أنت تستعمل كلمة المرور الافتراضية.\nغيّرها للمتابعة.
         Connecté : {0} ({1}) => متصل : {0} ({1})
         Le changement de langue sera appliqué après le redémarrage de MelreRia.\nRedémarrer maintenant ? => سيتم تطبيق تغيير اللغة بعد إعادة تشغيل MelreRia.\nهل تريد إعادة التشغيل الآن؟
         Français => Français

@@ -156,7 +156,12 @@ public class FrmMain : LForm
         Shown += (_, _) =>
         {
             if (Session.User.Login == "admin" && Security.Verify("admin", Session.User.MotDePasseHash))
-                Ui.Warn("Vous utilisez le mot de passe par défaut.\nChangez-le via « Mon mot de passe ».");
+            {
+                // Le compte créé au premier lancement (admin / admin) doit changer de mot de passe avant de continuer.
+                Ui.Warn("Vous utilisez le mot de passe par défaut.\nChangez-le pour continuer.");
+                ChangerMotDePasse();
+                if (Security.Verify("admin", Session.User.MotDePasseHash)) { DialogResult = DialogResult.Retry; Close(); return; }
+            }
             if (LicenseService.State == LicState.Trial && LicenseService.DaysLeft <= 3)
                 Ui.Info($"{LicenseService.StatusText}.\nActivez MelreRia via le menu Licence.");
             VerifierMajAuto();

@@ -25,25 +25,28 @@ public class DemarrageTests
     {
         var main = typeof(LicenseService).Assembly.GetType("MelreRia.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
         var pages = new List<string>();
+        Action<Form> login = l =>
+        {
+            var boxes = UiDriver.All(l).OfType<Guna.UI2.WinForms.Guna2TextBox>().ToList();
+            boxes[0].Text = "admin"; boxes[1].Text = "admin";
+            UiDriver.Press("Se connecter")(l);
+        };
+        Action<Form> principale = f =>
+        {
+            Assert.Equal("Essai : 7 jour(s) restant(s)", f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Last().Text);
+            foreach (var nav in UiDriver.All(f).OfType<NavItem>().Where(n => Pages.Contains(n.Text)))
+            {
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(nav, new object[] { EventArgs.Empty });
+                pages.Add(UiDriver.All(f).OfType<PageBase>().Single().GetType().Name);
+            }
+            f.BeginInvoke(new Action(() => Menu(f, "Quitter").PerformClick()));
+        };
+        // once the new password is saved, the main window and « Mot de passe modifié. » come up in either order
+        Action<Form> ensuite = f => (f is FrmMain ? principale : UiDriver.Answer("OK", "Mot de passe modifié."))(f);
         UiDriver.Run(() => main.Invoke(null, null),
-            login =>
-            {
-                var boxes = UiDriver.All(login).OfType<Guna.UI2.WinForms.Guna2TextBox>().ToList();
-                boxes[0].Text = "admin"; boxes[1].Text = "admin";
-                UiDriver.Press("Se connecter")(login);
-            },
-            UiDriver.Answer("OK", "mot de passe par défaut"),
-            f =>
-            {
-                Assert.IsType<FrmMain>(f);
-                Assert.Equal("Essai : 7 jour(s) restant(s)", f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Last().Text);
-                foreach (var nav in UiDriver.All(f).OfType<NavItem>().Where(n => Pages.Contains(n.Text)))
-                {
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(nav, new object[] { EventArgs.Empty });
-                    pages.Add(UiDriver.All(f).OfType<PageBase>().Single().GetType().Name);
-                }
-                f.BeginInvoke(new Action(() => Menu(f, "Quitter").PerformClick()));
-            });
+            login, UiDriver.Answer("OK", "mot de passe par défaut"), UiDriver.Press("Annuler"),   // the default password must be changed
+            login, UiDriver.Answer("OK", "mot de passe par défaut"), UiDriver.Fill(("old", "admin"), ("new", "nouveau1"), ("conf", "nouveau1")),
+            ensuite, ensuite);
         Assert.Equal(new[] { "DashboardPage", "PlanningPage", "ReservationsPage", "ContratsPage", "ClientsPage", "RappelsPage", "VehiculesPage",
                              "MaintenancePage", "InfractionsPage", "AlertesPage", "PaiementsPage", "FacturesPage", "RapportsPage", "ParametresPage" }, pages);
         Assert.True(File.Exists(Path.Combine(BackupService.Dir, $"auto_{DateTime.Now:yyyyMMdd}.db")));

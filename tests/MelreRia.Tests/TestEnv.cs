@@ -32,6 +32,7 @@ static class TestEnv
                                   "Contrat", "Reservation", "ClientDocument", "Rappel", "Client", "Vehicule", "Parametres" })
             c.Execute($"DELETE FROM {t}");
         c.Execute("DELETE FROM Utilisateur WHERE Login <> 'admin'");
+        c.Execute("UPDATE Utilisateur SET MotDePasseHash=@h WHERE Login='admin'", new { h = Security.Hash("admin") });
         Settings.Load();
         Settings.Set("update_url", "http://127.0.0.1:9/version.json");   // nothing of the maker's is ever called from a test
     }
