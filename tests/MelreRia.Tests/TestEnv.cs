@@ -10,6 +10,7 @@ namespace MelreRia.Tests;
 static class TestEnv
 {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "melreria-tests-" + Guid.NewGuid().ToString("N"));
+    static string _adminHash = "";   // admin / admin as the fresh base created it
 
     [ModuleInitializer]
     internal static void Init()
@@ -19,6 +20,7 @@ static class TestEnv
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
         Db.Init();
+        _adminHash = Db.Scalar<string>("SELECT MotDePasseHash FROM Utilisateur WHERE Login='admin'")!;
         Settings.Load();
         HeartbeatService.ApiBase = "http://127.0.0.1:9/app/";   // nothing of the maker's is ever called from a test
     }
@@ -32,7 +34,7 @@ static class TestEnv
                                   "Contrat", "Reservation", "ClientDocument", "Rappel", "Client", "Vehicule", "Parametres" })
             c.Execute($"DELETE FROM {t}");
         c.Execute("DELETE FROM Utilisateur WHERE Login <> 'admin'");
-        c.Execute("UPDATE Utilisateur SET MotDePasseHash=@h WHERE Login='admin'", new { h = Security.Hash("admin") });
+        c.Execute("UPDATE Utilisateur SET MotDePasseHash=@h WHERE Login='admin'", new { h = _adminHash });
         Settings.Load();
         Settings.Set("update_url", "http://127.0.0.1:9/version.json");   // nothing of the maker's is ever called from a test
     }
