@@ -86,7 +86,7 @@ namespace MelreRia
             Toggle("Retard", Ui.Danger, "Retard");
             Toggle("Réservation", System.Drawing.Color.FromArgb(245, 158, 11), "Reservation");
             Toggle("Terminé", System.Drawing.Color.FromArgb(148, 163, 184), "Termine");
-            Toggle("Maintenance", System.Drawing.Color.FromArgb(100, 116, 139), "Maintenance");
+            Toggle("Maintenance", Ui.Muted, "Maintenance");
             _filters.Controls.Add(_nb);
             _reset = Ui.Btn("Réinitialiser", ResetFilters, System.Drawing.Color.FromArgb(71, 85, 105), 110);
             _reset.Height = 30;

@@ -20,7 +20,7 @@ namespace MelreRia
             AddBtn("Retards", () => { _filtre = "Retard"; LoadData(); }, Ui.Danger, 100);
             AddBtn("Retours", () => { _filtre = "Retour"; LoadData(); }, Color.DarkOrange, 100);
             AddBtn("Réservations", () => { _filtre = "Reservation"; LoadData(); }, Ui.Primary, 130);
-            AddBtn("WhatsApp", () => Direct("WhatsApp"), Color.FromArgb(22, 163, 74), 120);
+            AddBtn("WhatsApp", () => Direct("WhatsApp"), Ui.Success, 120);
             AddBtn("SMS", () => Direct("SMS"), Ui.Primary, 80);
             AddBtn("Message…", Editer, Ui.Slate, 120);
             AddBtn("Actualiser", LoadData, Ui.Slate, 110);

@@ -304,5 +304,5 @@ CREATE INDEX IF NOT EXISTS IX_ClientDocument_Client ON ClientDocument(ClientId);
 internal class DateTimeHandler : SqlMapper.TypeHandler<DateTime>
 {
     public override DateTime Parse(object value) => value is DateTime dt ? dt : DateTime.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture);
-    public override void SetValue(System.Data.IDbDataParameter parameter, DateTime value) { parameter.DbType = DbType.String; parameter.Value = value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); }
+    public override void SetValue(System.Data.IDbDataParameter parameter, DateTime value) { parameter.DbType = DbType.String; parameter.Value = value.ToString(Db.Fmt, System.Globalization.CultureInfo.InvariantCulture); }
 }

@@ -149,7 +149,7 @@ public class FrmAide : LForm
             using (var p = Shapes.RoundRect(new Rectangle(Lang.RTL ? _header.Width - 72 : 28, 20, 44, 44), 12))
             using (var br = new SolidBrush(Color.FromArgb(219, 234, 254))) g.FillPath(br, p);
             g.DrawImage(Icons.Get(_curIcon, Ui.Primary, 24), Lang.RTL ? _header.Width - 62 : 38, 30, 24, 24);
-            using var pen = new Pen(Color.FromArgb(226, 232, 240));
+            using var pen = new Pen(Ui.Line);
             g.DrawLine(pen, 0, _header.Height - 1, _header.Width, _header.Height - 1);
         };
 
@@ -163,8 +163,8 @@ public class FrmAide : LForm
                               Text = "Support : ZENTATIX — zentatix.dz", ForeColor = Color.Gray,
                               TextAlign = ContentAlignment.MiddleLeft,
                               Padding = Lang.RTL ? new Padding(0, 0, 28, 0) : new Padding(28, 0, 0, 0) };
-        var prev = Ui.Btn("‹  Précédent", () => Step(-1), Color.FromArgb(100, 116, 139), 110); // flèche dans le sens de lecture
-        var next = Ui.Btn("Suivant  ›", () => Step(1), Color.FromArgb(100, 116, 139), 110);
+        var prev = Ui.Btn("‹  Précédent", () => Step(-1), Ui.Muted, 110); // flèche dans le sens de lecture
+        var next = Ui.Btn("Suivant  ›", () => Step(1), Ui.Muted, 110);
         var fermer = Ui.Btn("Fermer", Close, Ui.Primary, 100);
         foreach (var br in new[] { prev, next, fermer }) { br.Top = 9; br.BorderRadius = 8; }
         foot.Controls.AddRange(new Control[] { prev, next, fermer, lbl });

@@ -25,7 +25,7 @@ public static class HeartbeatService
         ["produit"] = Produit,
         ["machine_id"] = LicenseService.MachineIdDisplay,
         ["entreprise"] = Settings.Get("agence_nom", ""),
-        ["version"] = "2.7.0",
+        ["version"] = UpdateService.VersionLocale,
         ["prolongations_utilisees"] = LicenseService.ProlongationsUtilisees
     };
 

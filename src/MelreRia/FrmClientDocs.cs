@@ -14,7 +14,7 @@ namespace MelreRia
         private readonly PictureBox _pic = new PictureBox
         {
             Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom,
-            BackColor = Color.FromArgb(241, 245, 249)
+            BackColor = Ui.Soft
         };
         private readonly Label _hint = new Label
         {

@@ -49,8 +49,8 @@ public class FrmLogin : LForm
             };
 
         // Icônes dans les champs
-        _login.IconLeft = Icons.Get("user", Color.FromArgb(100, 116, 139), 20); _login.IconLeftSize = new(20, 20);
-        _pwd.IconLeft = Icons.Get("lock", Color.FromArgb(100, 116, 139), 20); _pwd.IconLeftSize = new(20, 20);
+        _login.IconLeft = Icons.Get("user", Ui.Muted, 20); _login.IconLeftSize = new(20, 20);
+        _pwd.IconLeft = Icons.Get("lock", Ui.Muted, 20); _pwd.IconLeftSize = new(20, 20);
         _login.BorderColor = Color.FromArgb(203, 213, 225); _pwd.BorderColor = Color.FromArgb(203, 213, 225);
         _login.FocusedState.BorderColor = Ui.Primary; _pwd.FocusedState.BorderColor = Ui.Primary;
         var chk = new CheckBox { Text = "Afficher le mot de passe", Left = 42, Top = 272, AutoSize = true, ForeColor = Color.Gray };

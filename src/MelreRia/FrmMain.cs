@@ -114,7 +114,7 @@ public class FrmMain : LForm
         status.BackColor = Color.White;
         status.Items.Add(new ToolStripStatusLabel($"Connecté : {Session.User.Nom} ({Session.User.Role})") { ForeColor = Color.Gray });
         status.Items.Add(new ToolStripStatusLabel { Spring = true });
-        status.Items.Add(new ToolStripStatusLabel("MelreRia v2.7.0  |  ZENTATIX") { ForeColor = Color.Gray });
+        status.Items.Add(new ToolStripStatusLabel($"MelreRia v{UpdateService.VersionLocale}  |  ZENTATIX") { ForeColor = Color.Gray });
         status.Items.Add(_stClock);   // date + heure, mise à jour toutes les 30 s
         _clock.Tick += (_, _) => TickClock();
         _clock.Start();
@@ -354,7 +354,7 @@ public class FrmMain : LForm
         }));
         aide.DropDownItems.Add(Item("Rechercher les mises à jour…", VerifierMajManuel));
         aide.DropDownItems.Add(new ToolStripSeparator());
-        aide.DropDownItems.Add(Item("À propos de MelreRia", () => Ui.Info("MelreRia v2.7.0\nGestion d'agence de location de voitures\n\nÉditeur : ZENTATIX — zentatix.example\n" + LicenseService.StatusText)));
+        aide.DropDownItems.Add(Item("À propos de MelreRia", () => Ui.Info($"MelreRia v{UpdateService.VersionLocale}\nGestion d'agence de location de voitures\n\nÉditeur : ZENTATIX — zentatix.example\n" + LicenseService.StatusText)));
         _menu.Items.Add(aide);
 
         // Mise à jour dispo (invisible tant qu'aucune)
@@ -394,7 +394,7 @@ public class FrmMain : LForm
         {
             var i = await UpdateService.VerifierAsync();
             AfficherMaj(i);
-            if (i == null) Ui.Info("MelreRia est à jour (version 2.7.0).");
+            if (i == null) Ui.Info($"MelreRia est à jour (version {UpdateService.VersionLocale}).");
             else OuvrirMaj(i);
         }
         catch (Exception ex)
@@ -439,9 +439,9 @@ public class FrmMain : LForm
         _licItem.Text = LicenseService.StatusText;
         _licItem.ForeColor = LicenseService.State switch
         {
-            LicState.Activated => Color.FromArgb(22, 163, 74),
+            LicState.Activated => Ui.Success,
             LicState.Trial => Color.FromArgb(234, 88, 12),
-            _ => Color.FromArgb(220, 38, 38)
+            _ => Ui.Danger
         };
     }
 

@@ -27,7 +27,7 @@ public class FrmUpdate : LForm
         BackColor = Color.White;
 
         var titre = new Label { Text = "Mise à jour disponible", Left = 24, Top = 16, Width = 512, Height = 32, Font = new Font("Segoe UI", 15, FontStyle.Bold), ForeColor = Ui.Primary };
-        var sous = new Label { Text = $"Version {info.Version}  (vous utilisez la version {"2.7.0"})", Left = 24, Top = 54, Width = 512, Height = 24, ForeColor = Color.Gray };
+        var sous = new Label { Text = $"Version {info.Version}  (vous utilisez la version {UpdateService.VersionLocale})", Left = 24, Top = 54, Width = 512, Height = 24, ForeColor = Color.Gray };
         var lblNotes = new Label { Text = "Nouveautés :", Left = 24, Top = 90, Width = 300, Height = 22 };
         var notes = new TextBox
         {

@@ -63,7 +63,7 @@ static class Program
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(log)!);
-            File.AppendAllText(log, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] v2.7.0\r\n{ex}\r\n\r\n");
+            File.AppendAllText(log, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] v{UpdateService.VersionLocale}\r\n{ex}\r\n\r\n");
         }
         catch { /* journal impossible à écrire → on affiche au moins un message */ }
         MessageBox.Show(Lang.T($"Une erreur inattendue s'est produite :\n{ex?.Message ?? "inconnue"}\n\nVos données sont intactes. Si le problème persiste, envoyez le fichier errors.log à ZENTATIX :\n{log}"),

@@ -18,7 +18,7 @@ public static class Ui
     private static readonly Font BtnFont = new("Segoe UI", 9.5f, FontStyle.Bold);
     // couleurs rendues en boutons secondaires (fond clair, texte slate)
     private static readonly Color[] SoftColors = { Slate, Color.Gray,
-        Color.FromArgb(71, 85, 105), Color.FromArgb(100, 116, 139), Color.FromArgb(51, 65, 85) };
+        Color.FromArgb(71, 85, 105), Muted, Color.FromArgb(51, 65, 85) };
     private static Color Darker(Color c) => Color.FromArgb(c.R * 88 / 100, c.G * 88 / 100, c.B * 88 / 100);
 
     public static Guna2Button Btn(string text, Action click, Color? color = null, int width = 140)

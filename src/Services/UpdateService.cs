@@ -24,7 +24,7 @@ public static class UpdateService
     /// <summary>Seuls ces hôtes HTTPS peuvent servir l'installateur.</summary>
     private static readonly string[] Hotes = { "zentatix.dz", "www.zentatix.dz" };
 
-    private const string VersionLocale = "2.7.0";
+    internal const string VersionLocale = "2.7.0";
 
     public static UpdateInfo? Disponible { get; private set; }   // dernière MAJ détectée
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };

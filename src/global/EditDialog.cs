@@ -225,7 +225,7 @@ public class EditDialog : LForm
         try { Save?.Invoke(vals); }
         catch (InvalidOperationException ex) { Ui.Warn(ex.Message); return; }
         catch (Microsoft.Data.Sqlite.SqliteException ex)
-        { Ui.Warn(ex.SqliteErrorCode == 19 ? "Enregistrement impossible : cette valeur existe déjà ou une donnée liée est requise."
+        { Ui.Warn(ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT ? "Enregistrement impossible : cette valeur existe déjà ou une donnée liée est requise."
                                            : "Erreur base de données : " + ex.Message); return; }
         Result = vals; DialogResult = DialogResult.OK; Close();
     }

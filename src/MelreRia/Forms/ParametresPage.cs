@@ -122,9 +122,9 @@ namespace MelreRia
             {
                 new Field("i1","", FT.Info, "Variables : {client} {vehicule} {plaque} {date} {heure}"),
                 new Field("i2","", FT.Info, "{jours} (retard) {agence} {tel} {numero}"),
-                new Field("retour","Retour prévu", FT.Memo, Settings.Get("msg_retour","Bonjour {client}, ici {agence}. Rappel : le véhicule {vehicule} ({plaque}) est à restituer le {date} à {heure}. Merci de nous prévenir en cas de retard ou de prolongation. {tel}")),
-                new Field("retard","Retard", FT.Memo, Settings.Get("msg_retard","Bonjour {client}, ici {agence}. Le véhicule {vehicule} ({plaque}) devait être restitué le {date} à {heure} ({jours} de retard). Merci de nous contacter au plus vite : {tel}")),
-                new Field("resa","Réservation", FT.Memo, Settings.Get("msg_resa","Bonjour {client}, ici {agence}. Rappel de votre réservation : {vehicule} le {date} à {heure}. N'oubliez pas votre permis de conduire et votre pièce d'identité. À bientôt ! {tel}"))
+                new Field("retour","Retour prévu", FT.Memo, Settings.Get("msg_retour", MessageService.DefRetour)),
+                new Field("retard","Retard", FT.Memo, Settings.Get("msg_retard", MessageService.DefRetard)),
+                new Field("resa","Réservation", FT.Memo, Settings.Get("msg_resa", MessageService.DefResa))
             };
             new EditDialog("Modèles de messages clients (WhatsApp / SMS)", fields, "Enregistrer")
             {

@@ -29,20 +29,10 @@ public static class ConditionsService
         => string.Join("\n", articles.Select((a, i) => $"{i + 1}. {a.Trim()}"));
 
     public static List<string> Charger() => Settings.Get("conditions", "") == "" ? Defaut()
-        : Parse(Settings.Get("conditions",
-            "1. Le locataire s'engage à restituer le véhicule dans l'état où il l'a reçu, à la date et à l'heure convenues. " +
-            "2. Tout retard au-delà de la tolérance est facturé au tarif journalier. " +
-            "3. Le locataire est seul responsable des amendes et infractions commises pendant la location. " +
-            "4. Il est interdit de sous-louer le véhicule, de le confier à un conducteur non déclaré ou de sortir du territoire national sans autorisation écrite. " +
-            "5. La caution est restituée au retour après vérification de l'état du véhicule."));
+        : Parse(Settings.Get("conditions", Settings.ConditionsDefaut));
 
     /// <summary>Articles par défaut, traduits dans la langue courante.</summary>
-    public static List<string> Defaut() => Parse(
-        "1. Le locataire s'engage à restituer le véhicule dans l'état où il l'a reçu, à la date et à l'heure convenues. " +
-        "2. Tout retard au-delà de la tolérance est facturé au tarif journalier. " +
-        "3. Le locataire est seul responsable des amendes et infractions commises pendant la location. " +
-        "4. Il est interdit de sous-louer le véhicule, de le confier à un conducteur non déclaré ou de sortir du territoire national sans autorisation écrite. " +
-        "5. La caution est restituée au retour après vérification de l'état du véhicule.")
+    public static List<string> Defaut() => Parse(Settings.ConditionsDefaut)
         .Select(Lang.T).ToList();
 
     /// <summary>Variables que l'on peut insérer dans un article ; le texte stocké reste générique et

@@ -30,7 +30,7 @@ public class PlanningControl : Panel
     static readonly Dictionary<string, Color> Couleurs = new()
     {
         ["Contrat"] = Ui.Primary, ["Retard"] = Ui.Danger, ["Reservation"] = Color.FromArgb(245, 158, 11),
-        ["Termine"] = Color.FromArgb(148, 163, 184), ["Maintenance"] = Color.FromArgb(100, 116, 139),
+        ["Termine"] = Color.FromArgb(148, 163, 184), ["Maintenance"] = Ui.Muted,
     };
     List<PlanRow> _rows = new();
     List<PlanBar> _bars = new();
