@@ -143,7 +143,7 @@ namespace MelreRia
 
         private void AjouterDommage(string phase)
         {
-            var f = new System.Collections.Generic.List<Field>
+            var f = new List<Field>
             {
                 new Field("zone", "Zone", FT.Combo, "Avant").Opts(EtatLieuxService.Zones),
                 new Field("nature", "Nature", FT.Combo, "Rayure").Opts(EtatLieuxService.Natures),
@@ -162,9 +162,9 @@ namespace MelreRia
         {
             var info = EtatLieuxService.Info(_id, phase);
             var presents = info == null
-                ? new System.Collections.Generic.List<string>(EtatLieuxService.Equipements)
+                ? new List<string>(EtatLieuxService.Equipements)
                 : EtatLieuxService.Presents(info);
-            var f = new System.Collections.Generic.List<Field>();
+            var f = new List<Field>();
             for (int i = 0; i < EtatLieuxService.Equipements.Length; i++)
             {
                 string e = EtatLieuxService.Equipements[i];
@@ -177,7 +177,7 @@ namespace MelreRia
             {
                 Save = dd =>
                 {
-                    var liste = new System.Collections.Generic.List<string>();
+                    var liste = new List<string>();
                     for (int i = 0; i < EtatLieuxService.Equipements.Length; i++)
                         if (dd.B("e" + i)) liste.Add(EtatLieuxService.Equipements[i]);
                     EtatLieuxService.EnregistrerEquipements(_id, phase, liste, dd.S("prop"));
@@ -206,13 +206,13 @@ namespace MelreRia
             decimal cout = dommages.Sum(x => x.CoutEstime);
             decimal suggere = Math.Max(0, Math.Min(etat.Detenue, cout - etat.Retenu));
 
-            var items = new System.Collections.Generic.List<Item>
+            var items = new List<Item>
             {
                 new Item { Key = null, Text = "(retenue générale)" }
             };
             items.AddRange(dommages.Select(x => new Item { Key = x.Id, Text = $"{x.Zone} - {x.Nature} ({x.Gravite})" }));
 
-            var f = new System.Collections.Generic.List<Field>
+            var f = new List<Field>
             {
                 new Field("montant", "Montant retenu (DA)", FT.Dec, suggere, true),
                 new Field("motif", "Motif", FT.Text, "Dommages constatés au retour", true),
@@ -233,7 +233,7 @@ namespace MelreRia
             var etat = CautionService.Etat(_id);
             if (etat.Detenue <= 0) { Ui.Warn("Aucune caution à restituer sur ce contrat."); return; }
 
-            var f = new System.Collections.Generic.List<Field>
+            var f = new List<Field>
             {
                 new Field("montant", "Montant à restituer (DA)", FT.Dec, etat.Detenue, true),
                 new Field("mode", "Mode de remboursement", FT.Combo, "Especes")

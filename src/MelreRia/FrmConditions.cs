@@ -25,7 +25,7 @@ namespace MelreRia
             using (FrmConditions f = new FrmConditions()) return f.ShowDialog() == DialogResult.OK;
         }
 
-        private readonly System.Collections.Generic.List<string> _arts;
+        private readonly List<string> _arts;
         private readonly ListBox _list = new ListBox();
         private readonly TextBox _txt = new TextBox();
         private readonly Label _lblArt = new Label();
@@ -104,9 +104,8 @@ namespace MelreRia
             FlowLayoutPanel varBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, WrapContents = false, Padding = new Padding(0, 6, 0, 0) };
             varBar.Controls.Add(new Label { Text = "Insérer une variable :", AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(0, 8, 8, 0) });
             ToolTip tip = new ToolTip();
-            foreach (var v in ConditionsService.Variables)
+            foreach (var (c, desc) in ConditionsService.Variables)
             {
-                string c = v.Item1, desc = v.Item2;
                 Guna2Button bv = Ui.Btn(c, () => { _txt.SelectedText = c; _txt.Focus(); }, Color.FromArgb(71, 85, 105), 90);
                 bv.Height = 28; bv.Margin = new Padding(0, 2, 6, 0); bv.BorderRadius = 6;
                 tip.SetToolTip(bv, desc);
@@ -141,7 +140,7 @@ namespace MelreRia
             Controls.Add(right);
             Controls.Add(left);
             Controls.Add(foot);
-            Shown += (_, _) => { foot.Width = foot.Width; save.Left = foot.Width - save.Width - 20; cancel.Left = save.Left - cancel.Width - 8; };
+            Shown += (_, _) => { save.Left = foot.Width - save.Width - 20; cancel.Left = save.Left - cancel.Width - 8; };
 
             Refill(0);
         }
@@ -201,10 +200,9 @@ namespace MelreRia
         private void MenuSuggestions(Control anchor)
         {
             var m = new ContextMenuStrip { Renderer = new MenuRenderer(), ShowImageMargin = false, Font = Ui.F };
-            foreach (var sg in ConditionsService.Suggestions)
+            foreach (var (titre, txt) in ConditionsService.Suggestions)
             {
-                string txt = sg.Item2;
-                var item = new ToolStripMenuItem(Lang.T(sg.Item1), null, (_, _) => AddArticle(Lang.T(txt)));
+                var item = new ToolStripMenuItem(Lang.T(titre), null, (_, _) => AddArticle(Lang.T(txt)));
                 item.Padding = new Padding(4, 6, 4, 6);
                 m.Items.Add(item);
             }

@@ -314,9 +314,8 @@ public class FrmMain : LForm
         // Menus par groupe (Location / Flotte / Finance / Administration)
         foreach (var e in visible.Where(x => x.Group == null))     // Tableau de bord : élément de 1er niveau
         {
-            var E = e;
             var item = Top(e.Text);
-            item.Click += (_, _) => Open(E);
+            item.Click += (_, _) => Open(e);
             _menu.Items.Add(item);
         }
         foreach (var g in GroupOrder)
@@ -325,10 +324,7 @@ public class FrmMain : LForm
             if (items.Count == 0) continue;
             var top = Top(g);
             foreach (var e in items)
-            {
-                var E = e;
-                top.DropDownItems.Add(Item(e.Text, () => Open(E)));
-            }
+                top.DropDownItems.Add(Item(e.Text, () => Open(e)));
             _menu.Items.Add(top);
         }
 

@@ -43,7 +43,7 @@ public static class Lettres
     public static string De(long n)
     {
         if (n == 0) return "zéro";
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         long millions = n / 1_000_000, milliers = (n % 1_000_000) / 1000, reste = n % 1000;
         if (millions > 0) parts.Add(Moins1000((int)millions) + (millions > 1 ? " millions" : " million"));
         if (milliers > 0)
@@ -62,7 +62,7 @@ public static class Lettres
 
     private static string Ar999(int n)
     {
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (n >= 100) { parts.Add(AHund[n / 100]); n %= 100; }
         if (n > 0)
         {
@@ -84,7 +84,7 @@ public static class Lettres
     public static string DeAr(long n)
     {
         if (n == 0) return "صفر";
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         long mil = n / 1_000_000_000; n %= 1_000_000_000;
         long mio = n / 1_000_000; n %= 1_000_000;
         long mle = n / 1000; long reste = n % 1000;
@@ -98,8 +98,8 @@ public static class Lettres
     /// <summary>Montant complet dans la langue de l'application.</summary>
     public static string Montant(decimal x)
     {
-        long dinars = (long)System.Math.Floor(x);
-        int centimes = (int)System.Math.Round((x - dinars) * 100);
+        long dinars = (long)Math.Floor(x);
+        int centimes = (int)Math.Round((x - dinars) * 100);
         if (centimes == 100) { dinars++; centimes = 0; }
         if (Lang.IsAr)
         {

@@ -223,7 +223,7 @@ namespace MelreRia
                 points.Add((mo.ToString("MMM", cul), val));
             }
             _bars.Items = points;
-            string sigB = string.Join("|", System.Linq.Enumerable.Select(points, x => x.Item2));
+            string sigB = string.Join("|", points.Select(x => x.Item2));
             if (sigB != _sigBars) { _sigBars = sigB; _bars.Animate(); } else _bars.Invalidate();
 
             // CA du mois en cours vs mois précédent.

@@ -65,7 +65,7 @@ public class ReservationsPage : PageBase
             if (!DisponibiliteService.EstDisponible(vehId, debut, fin)) throw new InvalidOperationException("Véhicule indisponible sur cette période.");
             ClientDocService.VerifierLocation(Db.One<Client>("SELECT * FROM Client WHERE Id=@id", new { id = d.K("client") }), fin);
             Db.Exec("INSERT INTO Reservation (ClientId, VehiculeId, DateDebut, DateFin, Statut, Acompte) VALUES (@c, @v, @a, @b, 'Confirmee', @ac)",
-                new { c = d.K("client"), v = (int?)vehId, a = Db.S(debut)!, b = Db.S(fin)!, ac = d.M("acompte") });
+                new { c = d.K("client"), v = vehId, a = Db.S(debut)!, b = Db.S(fin)!, ac = d.M("acompte") });
         };
         if (dlg.ShowDialog() == DialogResult.OK) LoadData();
     }

@@ -17,7 +17,6 @@ public static class AgenceLogo
         var b64 = Settings.Get(Key);
         if (b64 == _src) return _img;                 // identique : réutilise
         _src = b64;
-        _img = null;
         _img = Decode(b64);
         return _img;
     }

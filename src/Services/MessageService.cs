@@ -25,10 +25,9 @@ public static class MessageService
 
     public static string Template(string type)
     {
-        var cle = type == "Retard" ? Lang.T(Settings.Get("msg_retard", DefRetard))
-                : type == "Reservation" ? Lang.T(Settings.Get("msg_resa", DefResa))
-                : Lang.T(Settings.Get("msg_retour", DefRetour));
-        return cle;
+        return type == "Retard" ? Lang.T(Settings.Get("msg_retard", DefRetard))
+             : type == "Reservation" ? Lang.T(Settings.Get("msg_resa", DefResa))
+             : Lang.T(Settings.Get("msg_retour", DefRetour));
     }
 
     public static string Build(RappelItem r)

@@ -175,7 +175,7 @@ public class EditDialog : LForm
         foreach (var f in _fields)
         {
             var c = _c[f.Key];
-            object? v = f.Type switch
+            d[f.Key] = f.Type switch
             {
                 FT.Text or FT.Memo => c.Text.Trim(),
                 FT.Password => c.Text,
@@ -188,7 +188,6 @@ public class EditDialog : LForm
                 FT.Check => ((CheckBox)c).Checked,
                 _ => null
             };
-            d[f.Key] = v;
         }
         return d;
     }

@@ -345,7 +345,6 @@ public static class Impression
         void Phase(string phase, string titre)
         {
             Section(titre);
-            EtatLieuxService.Info(id, phase);
             if (phase == "Depart")
             {
                 Ligne("Date : " + Fdt(ct.DateDepart), $"Km : {ct.KmDepart:N0}");

@@ -105,7 +105,9 @@ public class ClientsPage : PageBase
     private void Historique()
     {
         if (!Need(out var id)) return;
-        var dt = Db.Table($"SELECT ct.Numero AS \"N°\", {Db.D("ct.DateDepart")} AS \"Départ\", {Db.D("ct.DateRetourPrevue")} AS \"Retour prévu\",\n                            v.Immatriculation AS \"Véhicule\", ct.Statut AS \"Statut\" FROM Contrat ct JOIN Vehicule v ON v.Id = ct.VehiculeId\n                            WHERE ct.ClientId=@id ORDER BY ct.Id DESC", new { id });
+        var dt = Db.Table($@"SELECT ct.Numero AS ""N°"", {Db.D("ct.DateDepart")} AS ""Départ"", {Db.D("ct.DateRetourPrevue")} AS ""Retour prévu"",
+                            v.Immatriculation AS ""Véhicule"", ct.Statut AS ""Statut"" FROM Contrat ct JOIN Vehicule v ON v.Id = ct.VehiculeId
+                            WHERE ct.ClientId=@id ORDER BY ct.Id DESC", new { id });
         var f = new Form { Text = "Historique du client", Size = new Size(760, 420), StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = false };
         var g = Ui.Grid(); f.Controls.Add(g); g.DataSource = dt; f.ShowDialog();
     }
