@@ -238,11 +238,11 @@ namespace MelreRia
                 });
             }
 
-            var bars2 = bars.Where(b => !_hidden.Contains(b.Kind)).ToList();
+            var visibleBars = bars.Where(b => !_hidden.Contains(b.Kind)).ToList();
 
             // --- ATTENTION : les filtres sont appliqués APRÈS calcul des barres,
             //     car les barres utilisent des index de ligne (rowOf).
-            var badRows = new HashSet<int>(bars2.Select(b => b.Row));
+            var busyRows = new HashSet<int>(visibleBars.Select(b => b.Row));
             string q = _q.Text.Trim();
             var cmp = CultureInfo.CurrentCulture.CompareInfo;
             string? statut = _cbStatut.SelectedIndex > 0 ? Convert.ToString(_cbStatut.SelectedItem) : null;
@@ -256,13 +256,13 @@ namespace MelreRia
                 if (q.Length > 0 && cmp.IndexOf(v.Libelle ?? "", q, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) < 0) continue;
                 if (statut != null && v.Statut != statut) continue;
                 if (marque != null && v.Marque != marque) continue;
-                if (_cbOcc.SelectedIndex == 1 && !badRows.Contains(i)) continue;
-                if (_cbOcc.SelectedIndex == 2 && badRows.Contains(i)) continue;
+                if (_cbOcc.SelectedIndex == 1 && !busyRows.Contains(i)) continue;
+                if (_cbOcc.SelectedIndex == 2 && busyRows.Contains(i)) continue;
                 kept[i] = newRows.Count;
                 newRows.Add(rows[i]);
             }
             var newBars = new List<PlanBar>();
-            foreach (var b in bars2)
+            foreach (var b in visibleBars)
             {
                 if (kept.TryGetValue(b.Row, out int nr))
                 {

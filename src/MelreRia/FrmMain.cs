@@ -13,7 +13,7 @@ using System.Windows.Forms;
 namespace MelreRia;
 
 /// <summary>
-/// Fénêtre principale : barre latérale moderne + menu classique. En arabe : tout est inversé (RTL).
+/// Fenêtre principale : barre latérale moderne + menu classique. En arabe : tout est inversé (RTL).
 /// </summary>
 public class FrmMain : LForm
 {
@@ -124,13 +124,13 @@ public class FrmMain : LForm
         Controls.Add(_menu);                   // menu d'abord (DockStyle.Top)
 
         // ----- Entrées : menu + barre latérale depuis UNE SEULE source -----
-        string[] ADMIN = { "Admin", "Agent", "Comptable" };
+        string[] TOUS = { "Admin", "Agent", "Comptable" };
         string[] AGENT = { "Admin", "Agent" };
         string[] FIN = { "Admin", "Comptable" };
         string[] DIR = { "Admin" };
         var entries = new List<Entry>
         {
-            E(null, "Tableau de bord", "dashboard", ADMIN, () => new DashboardPage()),
+            E(null, "Tableau de bord", "dashboard", TOUS, () => new DashboardPage()),
             E("Location", "Planning", "planning", AGENT, () => new PlanningPage()),
             E("Location", "Réservations", "booking", AGENT, () => new ReservationsPage()),
             E("Location", "Contrats", "contract", AGENT, () => new ContratsPage()),

@@ -103,9 +103,9 @@ public static class Lettres
         if (centimes == 100) { dinars++; centimes = 0; }
         if (Lang.IsAr)
         {
-            string as2 = DeAr(dinars) + " دينار جزائري";
-            if (centimes > 0) as2 += " و" + DeAr(centimes) + " سنتيم";
-            return as2;
+            string ar = DeAr(dinars) + " دينار جزائري";
+            if (centimes > 0) ar += " و" + DeAr(centimes) + " سنتيم";
+            return ar;
         }
         string s = De(dinars) + (dinars > 1 ? " dinars algériens" : " dinar algérien");
         if (centimes > 0) s += " et " + De(centimes) + (centimes > 1 ? " centimes" : " centime");

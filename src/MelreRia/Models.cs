@@ -3,7 +3,7 @@ namespace MelreRia;
 // ---------- Alertes ----------
 public class Alerte
 {
-    public string Niveau;        // Critique | Attention | Information
+    public string Niveau;        // Critique | Attention | Info
     public string Categorie;     // Permis | Réservation | Véhicule | Contrat
     public string Element;       // client / véhicule concerné
     public string Detail;        // explication

@@ -98,15 +98,15 @@ public static class Ui
         // Mono recrée les colonnes à la création de la grille : l'Id reste masqué
         g.DataBindingComplete += (_, _) => { if (g.Columns.Contains("Id")) g.Columns["Id"]!.Visible = false; };
         // colonne Statut colorée ; statuts BD sans accents → libellés accentués
-        g.CellFormatting += (s, e) =>
+        g.CellFormatting += (_, e) =>
         {
-            if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.Value is not string s2) return;
+            if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.Value is not string s) return;
             if (g.Columns[e.ColumnIndex].HeaderText != "Statut") return;
-            e.CellStyle.ForeColor = s2.Contains("retard") || s2 == "Hors service" || s2 == "Annule" || s2 == "Annulee" ? Danger
-                                  : (s2 == "Disponible" || s2 == "Termine" || s2 == "Confirmee" || s2 == "Convertie") ? Success
-                                  : (s2 == "Loue" || s2 == "EnCours") ? Primary
+            e.CellStyle.ForeColor = s.Contains("retard") || s == "Hors service" || s == "Annule" || s == "Annulee" ? Danger
+                                  : (s == "Disponible" || s == "Termine" || s == "Confirmee" || s == "Convertie") ? Success
+                                  : (s == "Loue" || s == "EnCours") ? Primary
                                   : Color.DarkOrange;
-            string? t = s2 switch
+            string? t = s switch
             {
                 "EnCours" => "En cours",
                 "Termine" => "Terminé",

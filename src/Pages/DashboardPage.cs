@@ -207,7 +207,7 @@ namespace MelreRia
             if (sigD != _sigDonut) { _sigDonut = sigD; _donut.Animate(); } else _donut.Invalidate();
 
             int cours = Db.Scalar<int>("SELECT COUNT(*) FROM Contrat WHERE Statut='EnCours'");
-            int today2 = Db.Scalar<int>("SELECT COUNT(*) FROM Contrat WHERE Statut='EnCours' AND date(DateRetourPrevue)=date(@now) AND DateRetourPrevue >= @now", new { now = today });
+            int retoursAuj = Db.Scalar<int>("SELECT COUNT(*) FROM Contrat WHERE Statut='EnCours' AND date(DateRetourPrevue)=date(@now) AND DateRetourPrevue >= @now", new { now = today });
             int retard = Db.Scalar<int>("SELECT COUNT(*) FROM Contrat WHERE Statut='EnCours' AND DateRetourPrevue < @now", new { now = today });
 
             // CA des 6 derniers mois (ce mois-ci + 5 précédents), sur les factures hors timbre, en une seule requête.
@@ -264,7 +264,7 @@ namespace MelreRia
 
             _kDispo.Set(dispo + " / " + total, loue + " loués · " + maint + " en maintenance", Ui.Success);
             _kCours.Set(cours.ToString(), "Occupation " + occupation + " %", Ui.Primary);
-            _kAuj.Set(today2.ToString(), today2 == 0 ? "Aucun retour prévu" : "à réceptionner", Color.FromArgb(79, 70, 229));
+            _kAuj.Set(retoursAuj.ToString(), retoursAuj == 0 ? "Aucun retour prévu" : "à réceptionner", Color.FromArgb(79, 70, 229));
             _kRetard.Set(retard.ToString(), retard == 0 ? "Aucun retard" : "contrats à relancer", retard == 0 ? Ui.Success : Ui.Danger, retard == 0 ? Ui.Success : Ui.Danger);
             string comp; Color compCol;
             if (caPrev > 0) { decimal v = (ca - caPrev) / caPrev * 100; comp = (v >= 0 ? "▲ +" : "▼ ") + v.ToString("0") + " % vs mois précédent"; compCol = v >= 0 ? Ui.Success : Ui.Danger; }

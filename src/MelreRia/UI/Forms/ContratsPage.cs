@@ -47,21 +47,21 @@ public class ContratsPage : PageBase
         foreach (var c in new[] { "Total TTC", "Payé", "Reste", "Caution détenue" }) dt.Columns.Add(c, typeof(decimal));
         foreach (var ct in contrats)
         {
-            decimal ttcRow = TarifService.Calculer(ct).TTC, payeRow = ct.Paye;
-            decimal resteRow = ct.Statut == "Annule" ? 0 : ttcRow - payeRow;
-            string sousRow;
+            decimal ttc = TarifService.Calculer(ct).TTC, paye = ct.Paye;
+            decimal reste = ct.Statut == "Annule" ? 0 : ttc - paye;
+            string statut;
             switch (ct.Statut)
             {
-                case "EnCours": sousRow = ct.DateRetourPrevue < DateTime.Now ? "EnCours (retard)" : "EnCours"; break;
-                case "Termine": sousRow = ct.FactureNumero != null ? "Facturé" : (resteRow <= 0.005m ? "Soldé - à facturer" : "À solder"); break;
-                default: sousRow = ct.Statut; break;
+                case "EnCours": statut = ct.DateRetourPrevue < DateTime.Now ? "EnCours (retard)" : "EnCours"; break;
+                case "Termine": statut = ct.FactureNumero != null ? "Facturé" : (reste <= 0.005m ? "Soldé - à facturer" : "À solder"); break;
+                default: statut = ct.Statut; break;
             }
             dt.Rows.Add(ct.Id, ct.Numero, ct.ClientNom, ct.VehiculeLibelle,
                 ct.DateDepart.ToString("dd/MM/yyyy HH:mm"), ct.DateRetourPrevue.ToString("dd/MM/yyyy HH:mm"),
-                ct.DateRetourReelle?.ToString("dd/MM/yyyy HH:mm") ?? "", sousRow,
+                ct.DateRetourReelle?.ToString("dd/MM/yyyy HH:mm") ?? "", statut,
                 CautionService.Libelle(new CautionEtat(ct.CautionEncaissee, ct.CautionRetenu, ct.CautionRestituee), ct.Statut, ct.Caution),
                 ct.FactureNumero ?? "",
-                ttcRow, payeRow, resteRow, ct.CautionDetenue);
+                ttc, paye, reste, ct.CautionDetenue);
         }
         Ui.Bind(Grid, dt);
         Ui.Fmt(Grid, "N0", "Total TTC", "Payé", "Reste", "Caution détenue");
