@@ -10,7 +10,7 @@ public class RappelsTests
 
     static (int retard, int retour, int resa) Remplir()
     {
-        int retard = TestEnv.Contrat(TestEnv.Client("Late"), TestEnv.Vehicule("1-1"), J.AddDays(-3), J.AddDays(-1));
+        int retard = TestEnv.Contrat(TestEnv.Client("Late"), TestEnv.Vehicule("1-1"), J.AddDays(-3), J.AddDays(-2));
         int retour = TestEnv.Contrat(TestEnv.Client("Demain"), TestEnv.Vehicule("2-2"), J, J.AddDays(1));
         TestEnv.Contrat(TestEnv.Client("Loin"), TestEnv.Vehicule("3-3"), J, J.AddDays(10));
         int resa = Db.Scalar<int>(@"INSERT INTO Reservation (ClientId, VehiculeId, DateDebut, DateFin, Statut) VALUES (@c, @v, @d, @f, 'Confirmee');
@@ -34,8 +34,8 @@ public class RappelsTests
         Settings.Set("agence_nom", "Auto Sahel"); Settings.Set("agence_tel", "021 00 00 00");
         var (retard, _, _) = Remplir();
         var m = MessageService.Build(MessageService.ForContrat(retard)!);
-        Assert.Equal($"Bonjour Karim Late, ici Auto Sahel. Le véhicule Renault Clio (1-1) devait être restitué le {J.AddDays(-1):dd/MM/yyyy} à 09:00 (" +
-                     $"{(int)(DateTime.Now - J.AddDays(-1)).TotalDays} j de retard). Merci de nous contacter au plus vite : 021 00 00 00", m);
+        Assert.Equal($"Bonjour Karim Late, ici Auto Sahel. Le véhicule Renault Clio (1-1) devait être restitué le {J.AddDays(-2):dd/MM/yyyy} à 09:00 (" +
+                     $"{(int)(DateTime.Now - J.AddDays(-2)).TotalDays} j de retard). Merci de nous contacter au plus vite : 021 00 00 00", m);
         Assert.DoesNotContain("{", m);
     }
 
