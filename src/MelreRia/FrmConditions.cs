@@ -206,6 +206,7 @@ namespace MelreRia
                 item.Padding = new Padding(4, 6, 4, 6);
                 m.Items.Add(item);
             }
+            m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));   // après le clic sur l'article
             m.Show(anchor, new Point(0, anchor.Height));
         }
 

@@ -30,8 +30,9 @@ public class FrmLogin : LForm
             using (var b = new System.Drawing.SolidBrush(Color.FromArgb(251, 133, 0))) g.FillRectangle(b, 190, 0, 190, 4);
             // logo ; repli texte si la ressource est absente
             if (!BrandLogo.Draw(g, new Rectangle(50, 20, 280, 84)))
-                TextRenderer.DrawText(g, "MelreRia", new Font("Segoe UI", 22f, FontStyle.Bold), new Rectangle(46, 30, 288, 46), Ui.Primary,
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                using (var f = new Font("Segoe UI", 22f, FontStyle.Bold))
+                    TextRenderer.DrawText(g, "MelreRia", f, new Rectangle(46, 30, 288, 46), Ui.Primary,
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         };
         var sub = new Label { Text = "Gestion de location de voitures", ForeColor = Ui.Muted, AutoSize = false,
             Left = 46, Width = 288, Height = 24, Top = 106, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, BackColor = Color.Transparent };

@@ -511,7 +511,7 @@ public class FrmMain : LForm
             new("new", "Nouveau mot de passe", FT.Password, "", Required: true),
             new("conf", "Confirmer", FT.Password, "", Required: true)
         };
-        var dlg = new EditDialog("Changer mon mot de passe", fields, "Enregistrer")
+        using var dlg = new EditDialog("Changer mon mot de passe", fields, "Enregistrer")
         {
             Save = d =>
             {

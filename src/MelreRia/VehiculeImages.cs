@@ -55,6 +55,8 @@ public static class VehiculeImages
         {
             return null;
         }
+        // la version précédente du même fichier (re-import) n'est plus affichée : les cartes sont recréées
+        foreach (var old in _cache.Keys.Where(k => k.StartsWith(path + "|")).ToList()) { _cache[old]?.Dispose(); _cache.Remove(old); }
         _cache[key] = hit;
         return hit;
     }

@@ -77,6 +77,7 @@ public class DemarrageTests
             d => { dlg = d; UiDriver.Fill(("old", "faux"), ("new", "nouveau1"), ("conf", "nouveau1"))(d); },
             m => { UiDriver.Answer("OK", "Mot de passe actuel incorrect.")(m); dlg!.BeginInvoke(new Action(() => UiDriver.Fill(("old", "pass"))(dlg))); },
             UiDriver.Answer("OK", "Mot de passe modifié."));
+        Assert.True(dlg!.IsDisposed);
         Assert.True(Security.Verify("nouveau1", Db.Scalar<string>("SELECT MotDePasseHash FROM Utilisateur WHERE Login='Agent'")!));
         UiDriver.Find<Button>(f, "Déconnexion").PerformClick();
         Assert.Equal(DialogResult.Retry, f.DialogResult);

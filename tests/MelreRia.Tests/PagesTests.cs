@@ -50,6 +50,24 @@ public class PagesTests
     }
 
     [Fact]
+    public void ClientHistoryListsItsContractsAndIsReleasedOnClose()
+    {
+        int cl = TestEnv.Client();
+        TestEnv.Contrat(cl, TestEnv.Vehicule("HIST"), DateTime.Today, DateTime.Today.AddDays(2));
+        using var page = new ClientsPage();
+        using var host = UiDriver.Host(page);
+        UiDriver.Select(GridOf(page), cl);
+        Form? hist = null;
+        UiDriver.Click(page, "Historique", f =>
+        {
+            hist = f;
+            Assert.Equal(new[] { "HIST" }, UiDriver.Column(UiDriver.All(f).OfType<DataGridView>().Single(), "Véhicule"));
+            f.BeginInvoke(new Action(f.Close));
+        });
+        Assert.True(hist!.IsDisposed);
+    }
+
+    [Fact]
     public void ButtonsNeedASelectedRow()
     {
         using var page = new ClientsPage();

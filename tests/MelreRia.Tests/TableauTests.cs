@@ -57,6 +57,12 @@ public class TableauTests
         Assert.True(Cards().Single(c => c.VehiculeId == clio).Selected);
         UiDriver.Click(page, "Modifier", UiDriver.Fill(("tarif", 6500m)));
         Assert.Equal(6500m, Db.Scalar<decimal>("SELECT TarifJour FROM Vehicule WHERE Id=@clio", new { clio }));
+        Application.DoEvents();
+        var avant = Champ<Image?>(Cards().Single(c => c.VehiculeId == clio), "_photo")!;
+        VehiculeImages.Importer(src, VehiculeImages.CheminPhoto(clio), 600, false);   // photo remplacée : l'ancienne image est libérée
+        page.LoadData();
+        Assert.Equal(new Size(600, 400), Champ<Image?>(Cards().Single(c => c.VehiculeId == clio), "_photo")!.Size);
+        Assert.Throws<ArgumentException>(() => avant.Width);
     }
 
     [Fact]

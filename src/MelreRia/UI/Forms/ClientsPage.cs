@@ -69,7 +69,7 @@ public class ClientsPage : PageBase
             new Field("noire", "Liste noire", FT.Check, c.ListeNoire),
             new Field("notes", "Notes", FT.Memo, c.Notes)
         };
-        var ed = new EditDialog(id == null ? "Nouveau client" : "Modifier le client", fields, "Enregistrer") { Save = d =>
+        using var ed = new EditDialog(id == null ? "Nouveau client" : "Modifier le client", fields, "Enregistrer") { Save = d =>
         {
             if (d.NT("pdel") is DateTime dl && d.NT("pexp") is DateTime xp && xp.Date <= dl.Date)
                 throw new InvalidOperationException("La date d'expiration du permis doit être postérieure à sa date de délivrance.");
@@ -108,7 +108,7 @@ public class ClientsPage : PageBase
         var dt = Db.Table($@"SELECT ct.Numero AS ""N°"", {Db.D("ct.DateDepart")} AS ""Départ"", {Db.D("ct.DateRetourPrevue")} AS ""Retour prévu"",
                             v.Immatriculation AS ""Véhicule"", ct.Statut AS ""Statut"" FROM Contrat ct JOIN Vehicule v ON v.Id = ct.VehiculeId
                             WHERE ct.ClientId=@id ORDER BY ct.Id DESC", new { id });
-        var f = new Form { Text = "Historique du client", Size = new Size(760, 420), StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = false };
+        using var f = new Form { Text = "Historique du client", Size = new Size(760, 420), StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = false };
         var g = Ui.Grid(); f.Controls.Add(g); g.DataSource = dt; f.ShowDialog();
     }
 
