@@ -41,7 +41,7 @@ public class ReservationsPage : PageBase
             new("acompte", "Acompte (DA)", FT.Dec, 0m),
             new("info", "", FT.Info, "")
         };
-        var dlg = new EditDialog("Nouvelle réservation", fields, "Enregistrer");
+        using var dlg = new EditDialog("Nouvelle réservation", fields, "Enregistrer");
         var dispo = new List<Vehicule>();
         var lastD = new DateTime(); var lastF = new DateTime();
         dlg.Changed = d =>

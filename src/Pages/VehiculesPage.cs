@@ -139,7 +139,7 @@ public class VehiculesPage : PageBase
             new("ct", "Contrôle technique expire le", FT.NDate, v.ControleTechniqueExpireLe),
             new("vig", "Vignette expire le", FT.NDate, v.VignetteExpireLe)
         };
-        var dlg = new EditDialog(id == null ? "Nouveau véhicule" : "Modifier le véhicule", fields, "Enregistrer");
+        using var dlg = new EditDialog(id == null ? "Nouveau véhicule" : "Modifier le véhicule", fields, "Enregistrer");
         dlg.Save = d =>
         {
             var p = new { id, imm = d.S("imm"), marque = d.S("marque"), modele = d.S("modele"), annee = d.I("annee"), couleur = d.N("couleur"), carb = d.S("carb"), boite = d.S("boite"), km = d.I("km"), tarif = d.M("tarif"), caution = d.M("caution"), statut = d.S("statut"),

@@ -11,6 +11,19 @@ public class ContratsTests
     static Contrat Ct(int id) => Db.One<Contrat>("SELECT * FROM Contrat WHERE Id=@id", new { id })!;
 
     [Fact]
+    public void NewReservationIsSavedForTheFreeVehicle()
+    {
+        int cl = TestEnv.Client(), v = TestEnv.Vehicule();
+        using var page = new ReservationsPage();
+        using var host = UiDriver.Host(page);
+        Form? dlg = null;
+        UiDriver.Click(page, "Nouvelle", f => { dlg = f; UiDriver.Fill(("acompte", 2000m))(f); });
+        var r = Db.One<Reservation>("SELECT * FROM Reservation")!;
+        Assert.Equal((cl, v, "Confirmee", 2000m), (r.ClientId, r.VehiculeId, r.Statut, r.Acompte));
+        Assert.True(dlg!.IsDisposed);
+    }
+
+    [Fact]
     public void ReservationBecomesAContractWithItsAdvancePaid()
     {
         int cl = TestEnv.Client(), v = TestEnv.Vehicule(tarif: 5000, caution: 20000);

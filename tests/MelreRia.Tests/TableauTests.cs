@@ -70,8 +70,10 @@ public class TableauTests
     {
         using var page = new VehiculesPage();
         using var host = UiDriver.Host(page);
-        UiDriver.Click(page, "Ajouter", UiDriver.Fill(("imm", "00123-122-31"), ("marque", "Peugeot"), ("modele", "208"), ("tarif", 4500m), ("caution", 15000m)));
+        Form? dlg = null;
+        UiDriver.Click(page, "Ajouter", f => { dlg = f; UiDriver.Fill(("imm", "00123-122-31"), ("marque", "Peugeot"), ("modele", "208"), ("tarif", 4500m), ("caution", 15000m))(f); });
         Application.DoEvents();
+        Assert.True(dlg!.IsDisposed);
         var v = Db.One<Vehicule>("SELECT * FROM Vehicule")!;
         Assert.Equal(("Peugeot", 4500m, "Disponible"), (v.Marque, v.TarifJour, v.Statut));
         Assert.Equal(v.Id, UiDriver.All(page).OfType<VehiculeCard>().Single().VehiculeId);
